@@ -68,7 +68,7 @@ namespace ServerWithDiscordBot
         {
             _bot.MessageReceived += _bot_MessageReceived;
 
-            await _commands.AddModulesAsync(Assembly.GetEntryAssembly());
+            await _commands.AddModulesAsync(Assembly.GetEntryAssembly(), _services);
         }
 
         private async Task _bot_MessageReceived(SocketMessage arg)

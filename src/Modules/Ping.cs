@@ -47,8 +47,8 @@ namespace ServerWithDiscordBot.Modules
             
             // Fetches one extra message because the newest one is the "#clear" command itself, so
             // it is removed along with the requested count.
-            var messagesToDelete = await Context.Channel.GetMessagesAsync(Delete+1).Flatten();
-            await Context.Channel.DeleteMessagesAsync(messagesToDelete);
+            var messagesToDelete = await Context.Channel.GetMessagesAsync(Delete+1).FlattenAsync();
+            await ((ITextChannel)Context.Channel).DeleteMessagesAsync(messagesToDelete);
             // Both branches post the same notice, which stays for the delay (2500 ms, 2.5 seconds)
             // and is then deleted so the channel is left clean.
             if (Delete == 1)
