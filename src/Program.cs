@@ -21,7 +21,11 @@ namespace ServerWithDiscordBot
 
         public async Task RunDiscordBot()
         {
-            _bot = new DiscordSocketClient();
+            _bot = new DiscordSocketClient(new DiscordSocketConfig
+            {
+                GatewayIntents = GatewayIntents.Guilds | GatewayIntents.GuildMembers | GatewayIntents.GuildMessages | GatewayIntents.DirectMessages | GatewayIntents.MessageContent,
+                RestClientProvider = url => Discord.Net.Rest.DefaultRestClientProvider.Create()(Environment.GetEnvironmentVariable("DISCORD_API") ?? url)
+            });
             _commands = new CommandService();
 
             _services = new ServiceCollection()
