@@ -76,7 +76,7 @@ namespace ServerWithDiscordBot.Modules
             var moltURL = "https://pokemonrevolution.net/img/icons/moltres.png";
             var zapURL = "https://pokemonrevolution.net/img/icons/zapdos.png";
             var artURL = "https://pokemonrevolution.net/img/icons/articuno.png";
-            var url = "https://pokemonrevolution.net/status.php";
+            var url = Environment.GetEnvironmentVariable("PRO_STATUS_URL") ?? "https://pokemonrevolution.net/status.php";
             System.Net.Http.HttpClient cl = new System.Net.Http.HttpClient();
             var html = await cl.GetStringAsync(url);
             HtmlAgilityPack.HtmlDocument htmlDocument = new HtmlAgilityPack.HtmlDocument();
