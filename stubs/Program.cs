@@ -95,21 +95,24 @@ app.Map("/gateway", async (HttpContext ctx) =>
 
 app.Start();
 Console.WriteLine($"Discord stand-in on http://127.0.0.1:{port}/api/v10/");
-while (Console.ReadLine() is { } line)
+_ = Task.Run(async () =>
 {
-    var w = line.Split(' ', 3);
-    if (w is ["join", var id] && ulong.TryParse(id, out _))
+    while (Console.ReadLine() is { } line)
     {
-        var user = User(id);
-        if ((intents & 1 << 1) != 0) await Dispatch("GUILD_MEMBER_ADD", new { guild_id = Guild, user, roles = Array.Empty<string>() });
+        var w = line.Split(' ', 3);
+        if (w is ["join", var id] && ulong.TryParse(id, out _))
+        {
+            var user = User(id);
+            if ((intents & 1 << 1) != 0) await Dispatch("GUILD_MEMBER_ADD", new { guild_id = Guild, user, roles = Array.Empty<string>() });
+        }
+        else if (w is ["dm", var from, var text] && ulong.TryParse(from, out _))
+            await Dispatch("MESSAGE_CREATE", Visible(Post(Dm(from), from, text)));
+        else if (w.Length > 1 && ulong.TryParse(w[0], out _))
+            await Dispatch("MESSAGE_CREATE", Visible(Post(General, w[0], line[(w[0].Length + 1)..])));
+        else
+            Console.WriteLine("type: <userId> <text> | dm <userId> <text> | join <userId>");
     }
-    else if (w is ["dm", var from, var text] && ulong.TryParse(from, out _))
-        await Dispatch("MESSAGE_CREATE", Visible(Post(Dm(from), from, text)));
-    else if (w.Length > 1 && ulong.TryParse(w[0], out _))
-        await Dispatch("MESSAGE_CREATE", Visible(Post(General, w[0], line[(w[0].Length + 1)..])));
-    else
-        Console.WriteLine("type: <userId> <text> | dm <userId> <text> | join <userId>");
-}
+});
 app.WaitForShutdown();
 
 JsonObject User(string id)
