@@ -10,7 +10,6 @@ using System.Text.Json.Nodes;
 var port = args.Length > 0 ? args[0] : "5055";
 const string Guild = "1000", Mods = "1001", General = "1002", Bot = "1003", Owner = "299543465585278976";
 var users = new Dictionary<string, JsonObject> { [Bot] = new() { ["id"] = Bot, ["username"] = "Back end", ["bot"] = true } };
-var members = new List<string> { Bot };
 var dms = new Dictionary<string, string>();
 var messages = new Dictionary<string, List<JsonObject>> { [General] = new() };
 long counter = 0, seq = 0;
@@ -80,7 +79,7 @@ app.Map("/gateway", async (HttpContext ctx) =>
             Console.WriteLine($"game: {msg["d"]!["presence"]?["activities"]?[0]?["name"]}");
             await Dispatch("READY", new { v = 10, user = users[Bot], session_id = "s", guilds = new[] { new { id = Guild, unavailable = true } }, private_channels = Array.Empty<object>() });
             object[] present;
-            lock (users) present = members.Select(u => new { user = users[u], roles = u == Bot ? new[] { Mods } : [] }).ToArray();
+            lock (users) present = users.Select(u => new { user = u.Value, roles = u.Key == Bot ? new[] { Mods } : [] }).ToArray();
             await Dispatch("GUILD_CREATE", new
             {
                 id = Guild, name = "Back end", owner_id = Owner, unavailable = false,
@@ -120,10 +119,7 @@ JsonObject User(string id)
     lock (users)
     {
         if (!users.TryGetValue(id, out var user))
-        {
             users[id] = user = new JsonObject { ["id"] = id, ["username"] = id == Owner ? "owner" : "user" + id };
-            members.Add(id);
-        }
         return user;
     }
 }
