@@ -77,7 +77,7 @@ namespace ServerWithDiscordBot.Modules
             var zapURL = "https://pokemonrevolution.net/img/icons/zapdos.png";
             var artURL = "https://pokemonrevolution.net/img/icons/articuno.png";
             var url = Environment.GetEnvironmentVariable("PRO_STATUS_URL") ?? "https://pokemonrevolution.net/status.php";
-            System.Net.Http.HttpClient cl = new System.Net.Http.HttpClient();
+            using System.Net.Http.HttpClient cl = new System.Net.Http.HttpClient();
             var html = await cl.GetStringAsync(url);
             HtmlAgilityPack.HtmlDocument htmlDocument = new HtmlAgilityPack.HtmlDocument();
 
