@@ -35,7 +35,7 @@ namespace ServerWithDiscordBot
 
             // The token is passed to LoginAsync as a bot token; login fails until it holds a real
             // one.
-            string Potoken = "YOUR_BOT_TOKEN";
+            string token = "YOUR_BOT_TOKEN";
 
             // Handlers and modules are registered before login so no early messages or commands
             // are missed.
@@ -43,7 +43,7 @@ namespace ServerWithDiscordBot
 
             _bot.Log += Bot_Log;
             _bot.UserJoined += _bot_UserJoined;
-            await _bot.LoginAsync(TokenType.Bot, Potoken);
+            await _bot.LoginAsync(TokenType.Bot, token);
             await _bot.StartAsync();
             await _bot.SetGameAsync("#help");
             // Waits forever so Main never returns and the process keeps running; the only shown
