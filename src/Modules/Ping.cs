@@ -10,7 +10,7 @@ namespace ServerWithDiscordBot.Modules
    public class Ping : ModuleBase<SocketCommandContext>
     {
         [Command("members"), Summary("Says some information about our main members.")]
-        public async Task HiAsync()
+        public async Task MembersAsync()
         {
             EmbedBuilder b = new EmbedBuilder();
 
