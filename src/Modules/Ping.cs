@@ -32,11 +32,11 @@ namespace ServerWithDiscordBot.Modules
         [RequireBotPermission(GuildPermission.ManageMessages)]
         [RequireUserPermission(GuildPermission.ManageMessages)]
 
-        public async Task clear([Remainder]int Delete = 0)
+        public async Task clear([Remainder]int amount = 0)
         {
             // Zero is both the default and an explicit "0"; either way nothing is deleted and a
             // usage hint is sent instead.
-            if (Delete == 0)
+            if (amount == 0)
             {
                 await Context.Channel.SendMessageAsync("`You need to specify the amount | !clear (amount) | Replace (amount) with anything`");
                 return;
@@ -47,20 +47,20 @@ namespace ServerWithDiscordBot.Modules
             
             // Fetches one extra message because the newest one is the "#clear" command itself, so
             // it is removed along with the requested count.
-            var messagesToDelete = await Context.Channel.GetMessagesAsync(Delete+1).FlattenAsync();
+            var messagesToDelete = await Context.Channel.GetMessagesAsync(amount+1).FlattenAsync();
             await ((ITextChannel)Context.Channel).DeleteMessagesAsync(messagesToDelete);
             // Both branches post the same notice, which stays for the delay (2500 ms, 2.5 seconds)
             // and is then deleted so the channel is left clean.
-            if (Delete == 1)
+            if (amount == 1)
             {
 
-                var m = await Context.Channel.SendMessageAsync($"`{Context.User.Username} deleted {Delete} messages`");
+                var m = await Context.Channel.SendMessageAsync($"`{Context.User.Username} deleted {amount} messages`");
                 await Task.Delay(delay);
                 await m.DeleteAsync();
             }
             else
             {
-               var n = await Context.Channel.SendMessageAsync($"`{Context.User.Username} deleted {Delete} messages`");
+               var n = await Context.Channel.SendMessageAsync($"`{Context.User.Username} deleted {amount} messages`");
                 await Task.Delay(delay);
                 await n.DeleteAsync();
             }
