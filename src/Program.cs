@@ -54,11 +54,9 @@ namespace ServerWithDiscordBot
 
         private async Task _bot_UserJoined(SocketGuildUser arg)
         {
-            SocketGuild guild = arg.Guild;
             // DefaultChannel can be null when the bot cannot see any text channel, in which case
             // sending throws.
-            var defaultCh = guild.DefaultChannel;
-            await defaultCh.SendMessageAsync($"Welcome, {arg.Mention}! We're thinking to have a great time with you!");
+            await arg.Guild.DefaultChannel.SendMessageAsync($"Welcome, {arg.Mention}! We're thinking to have a great time with you!");
 
         }
 
