@@ -138,7 +138,7 @@ namespace ServerWithDiscordBot.Modules
         {
             // Only this author id gets the special greeting; everyone else gets the plain one in
             // whichever channel they used.
-            if (Context.Message.Author.Id == ulong.Parse("299543465585278976"))
+            if (Context.Message.Author.Id == 299543465585278976)
             await ReplyAsync($"{Context.User.Mention} Hi Master! " + ":heart:");
             else if (Context.IsPrivate)
             await Context.User.SendMessageAsync($"{Context.User.Mention} Hi There!");
